@@ -31,6 +31,7 @@ namespace TELDETRA.Outlook.MCP.Services
 
         private static object GetActiveObjectInterop(string progId)
         {
+            if (!OperatingSystem.IsWindows()) return new Outlook.Application();
             Type? type = Type.GetTypeFromProgID(progId);
             if (type == null) throw new Exception($"PROGID {progId} not found.");
             Guid clsid = type.GUID;
