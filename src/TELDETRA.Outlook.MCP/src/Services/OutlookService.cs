@@ -108,7 +108,7 @@ namespace TELDETRA.Outlook.MCP.Services
 
                     Outlook.Items resultItems = allItems;
                     foreach (var f in filters)
-                        resultItems = (Outlook.Items)resultItems.Restrict(f);
+                        resultItems = resultItems.Restrict(f);
 
                     resultItems.Sort("[ReceivedTime]", true);
                     int scanned = 0;
