@@ -92,7 +92,6 @@ namespace TELDETRA.Outlook.MCP.Services
                     var folder = store.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox);
                     string storeName = store.DisplayName ?? "Unknown";
 
-                    var allItems = folder.Items;
                     var filters = new List<string>();
 
                     if (!string.IsNullOrEmpty(senderFilter))
@@ -106,7 +105,7 @@ namespace TELDETRA.Outlook.MCP.Services
                         filters.Add($"@SQL=\"urn:schemas:httpmail:subject\" LIKE '%{safeSubject}%'");
                     }
 
-                    Outlook.Items resultItems = allItems;
+                    Outlook.Items resultItems = folder.Items;
                     foreach (var f in filters)
                         resultItems = resultItems.Restrict(f);
 
