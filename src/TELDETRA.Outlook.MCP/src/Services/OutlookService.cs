@@ -45,7 +45,7 @@ namespace TELDETRA.Outlook.MCP.Services
             {
                 return (Outlook.Application)GetActiveObjectInterop("Outlook.Application");
             }
-            catch (System.Runtime.InteropServices.COMException ex) when (ex.ErrorCode == unchecked((int)0x800401E3))
+            catch (COMException ex) when (ex.ErrorCode == unchecked((int)0x800401E3))
             {
                 // MK_E_UNAVAILABLE: Outlook is not running in any process
                 if (allowStart)
